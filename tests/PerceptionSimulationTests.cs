@@ -52,6 +52,9 @@ namespace Microsoft.PerceptionSimulation
 			return this.device.App.StopAsync();
 		}
 
+		/// <summary>
+		/// A recording of head and hands, stopped, uploaded and loaded, has the types head and hands.
+		/// </summary>
 		[Fact]
 		public async Task RecordingGivesFileWithRecordedTypes()
 		{
@@ -62,6 +65,9 @@ namespace Microsoft.PerceptionSimulation
 			Assert.Equal(StreamDataTypes.Head | StreamDataTypes.Hands, await this.manager.GetRecordingTypes(recording));
 		}
 
+		/// <summary>
+		/// Uploaded recordings are listed, and a deleted one is gone.
+		/// </summary>
 		[Fact]
 		public async Task RecordingsAreUploadedListedAndDeleted()
 		{
@@ -73,6 +79,9 @@ namespace Microsoft.PerceptionSimulation
 			Assert.Equal(new[] { "second.bin" }, await this.manager.GetRecordings());
 		}
 
+		/// <summary>
+		/// A loaded recording is listed, moves with play, pause and stop, and is gone when unloaded.
+		/// </summary>
 		[Fact]
 		public async Task PlaybackMovesThroughItsStates()
 		{
@@ -91,6 +100,9 @@ namespace Microsoft.PerceptionSimulation
 			Assert.Empty(await this.manager.GetLoadedRecordings());
 		}
 
+		/// <summary>
+		/// The control mode that is set is read back; a created control stream is destroyed.
+		/// </summary>
 		[Fact]
 		public async Task ControlModeIsSetAndStreamsAreCreatedAndDestroyed()
 		{
@@ -116,6 +128,9 @@ namespace Microsoft.PerceptionSimulation
 			Assert.Equal(0, this.device.StreamCount);
 		}
 
+		/// <summary>
+		/// The sink puts the device in remote mode, delivers a packet of its types, and on close removes its stream and puts the old mode back.
+		/// </summary>
 		[Fact]
 		public async Task StreamSinkDeliversPacketsAndRestoresMode()
 		{
@@ -132,6 +147,9 @@ namespace Microsoft.PerceptionSimulation
 			Assert.Equal(BitConverter.GetBytes((int)StreamDataTypes.Head).Concat(packet), await this.manager.StopRecording());
 		}
 
+		/// <summary>
+		/// Pairing with the PIN sets the credentials that TestCredentials then accepts, and no others.
+		/// </summary>
 		[Fact]
 		public async Task PairingSetsTheCredentials()
 		{
@@ -158,6 +176,9 @@ namespace Microsoft.PerceptionSimulation
 			}
 		}
 
+		/// <summary>
+		/// A refusal of the device is thrown with its code, reason and HTTP status.
+		/// </summary>
 		[Fact]
 		public async Task RefusalBecomesPerceptionRequestException()
 		{
@@ -168,6 +189,9 @@ namespace Microsoft.PerceptionSimulation
 			Assert.Contains("Unknown recording: missing.bin", e.Message);
 		}
 
+		/// <summary>
+		/// A wrong PIN is refused and the device still asks for pairing.
+		/// </summary>
 		[Fact]
 		public async Task PairWithWrongPinIsRefusedAndLeavesDeviceUnpaired()
 		{
@@ -188,12 +212,18 @@ namespace Microsoft.PerceptionSimulation
 			}
 		}
 
+		/// <summary>
+		/// A recording needs at least one flag.
+		/// </summary>
 		[Fact]
 		public async Task StartRecordingWithoutFlagsThrows()
 		{
 			await Assert.ThrowsAsync<ArgumentException>(() => this.manager.StartRecording(RecordingFlags.None));
 		}
 
+		/// <summary>
+		/// The sink sends nothing for a packet shorter than its flags or with flags outside its types.
+		/// </summary>
 		[Fact]
 		public async Task StreamSinkSendsOnlyWholePacketsOfItsTypes()
 		{
