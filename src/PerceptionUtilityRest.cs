@@ -105,7 +105,7 @@ namespace Microsoft.PerceptionSimulation
 				// Form the POST request and return the response.
 				var startPairRelativeAddress = "/api/authorize/startpair";
 				var msg = new HttpRequestMessage(HttpMethod.Post, startPairRelativeAddress);
-				return await client.SendAsync(msg).ConfigureAwait(false);
+				return await client.SendAsync(msg, cancellationToken).ConfigureAwait(false);
 			}
 		}
 
@@ -157,7 +157,7 @@ namespace Microsoft.PerceptionSimulation
 			{
 				var pairRelativeAddress = string.Format("/api/authorize/pair?username={0}&password={1}&pin={2}", Uri.EscapeDataString(user), Uri.EscapeDataString(password), Uri.EscapeDataString(pin));
 				var msg = new HttpRequestMessage(HttpMethod.Post, pairRelativeAddress);
-				return await client.SendAsync(msg).ConfigureAwait(false);
+				return await client.SendAsync(msg, cancellationToken).ConfigureAwait(false);
 			}
 		}
 	}

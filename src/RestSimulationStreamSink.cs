@@ -129,18 +129,19 @@ namespace Microsoft.PerceptionSimulation
                 await RestShared.ThrowExceptionForFailure(await PerceptionSimulationRest.SetControlMode(uri, credentials, SimulationControlMode.RemoteProgrammatic, cancellationToken).ConfigureAwait(false));
             }
 
-            HttpResponseMessage response = await PerceptionSimulationRest.CreateControlStream(uri, credentials, normal, cancellationToken).ConfigureAwait(false);
-            await RestShared.ThrowExceptionForFailure(response);
-            CreateStreamResponse createStreamResponse = await RestShared.DeserializeFromResponse<CreateStreamResponse>(response).ConfigureAwait(false);
-
-            if (string.IsNullOrEmpty(createStreamResponse.StreamId))
-            {
-                throw new ArgumentException("Invalid stream ID in HTTP response.");
-            }
-
+            CreateStreamResponse createStreamResponse = null;
             ExceptionDispatchInfo capturedException;
             try
             {
+                HttpResponseMessage response = await PerceptionSimulationRest.CreateControlStream(uri, credentials, normal, cancellationToken).ConfigureAwait(false);
+                await RestShared.ThrowExceptionForFailure(response);
+                createStreamResponse = await RestShared.DeserializeFromResponse<CreateStreamResponse>(response).ConfigureAwait(false);
+
+                if (string.IsNullOrEmpty(createStreamResponse.StreamId))
+                {
+                    throw new ArgumentException("Invalid stream ID in HTTP response.");
+                }
+
                 BinaryWebSocket webSocket = PerceptionSimulationRest.CreateControlStreamWebSocket(uri, credentials, createStreamResponse.StreamId, cancellationToken);
                 return new RestSimulationStreamSink(uri, createStreamResponse.StreamId, credentials, webSocket, oldMode, streamDataTypes);
             }
@@ -150,12 +151,15 @@ namespace Microsoft.PerceptionSimulation
             }
 
             // Only reaches this code if something above failed.
-            try
+            if (!string.IsNullOrEmpty(createStreamResponse?.StreamId))
             {
-                await PerceptionSimulationRest.DestroyControlStream(uri, credentials, createStreamResponse.StreamId, cancellationToken).ConfigureAwait(false);
+                try
+                {
+                    await PerceptionSimulationRest.DestroyControlStream(uri, credentials, createStreamResponse.StreamId, cancellationToken).ConfigureAwait(false);
+                }
+                catch
+                { }
             }
-            catch
-            { }
 
             if (oldMode != SimulationControlMode.RemoteProgrammatic)
             {

@@ -5,6 +5,8 @@ using System.Net;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Xunit;
 
 namespace Microsoft.PerceptionSimulation
@@ -148,7 +150,29 @@ namespace Microsoft.PerceptionSimulation
 		}
 
 		/// <summary>
-		/// Pairing with the PIN sets the credentials that TestCredentials then accepts, and no others.
+		/// When the device refuses the control stream, creating the sink fails and puts the old mode back.
+		/// </summary>
+		[Fact]
+		public async Task StreamSinkRestoresModeWhenStreamIsRefused()
+		{
+			var refusing = new DevicePortal(new[] { "--user", this.credentials.UserName, "--password", this.credentials.Password, "--urls", "http://127.0.0.1:0" });
+			refusing.App.Use((context, next) => HttpMethods.IsPost(context.Request.Method) && context.Request.Path.Value.EndsWith("/control/stream") ? Results.StatusCode(StatusCodes.Status503ServiceUnavailable).ExecuteAsync(context) : next());
+			await refusing.App.StartAsync();
+			try
+			{
+				var refusingUri = new Uri(refusing.App.Urls.First());
+				await Assert.ThrowsAsync<PerceptionRequestException>(() => RestSimulationStreamSink.Create(refusingUri, this.credentials, true));
+
+				Assert.Equal(SimulationControlMode.Default, await PerceptionSimulationRest.GetControlMode(refusingUri, this.credentials, CancellationToken.None));
+			}
+			finally
+			{
+				await refusing.App.StopAsync();
+			}
+		}
+
+		/// <summary>
+		/// Pairing with the PIN sets the credentials that TestCredentials then accepts, and no others; a cancelled pairing request is not sent.
 		/// </summary>
 		[Fact]
 		public async Task PairingSetsTheCredentials()
@@ -157,11 +181,13 @@ namespace Microsoft.PerceptionSimulation
 			try
 			{
 				Assert.True(await PerceptionUtilityRest.IsPairingRequired(unpairedUri));
+				await Assert.ThrowsAnyAsync<OperationCanceledException>(() => PerceptionUtilityRest.StartPairing(unpairedUri, new CancellationToken(true)));
 				using (var res = await PerceptionUtilityRest.StartPairing(unpairedUri))
 				{
 					Assert.Equal(HttpStatusCode.OK, res.StatusCode);
 				}
 
+				await Assert.ThrowsAnyAsync<OperationCanceledException>(() => PerceptionUtilityRest.Pair(unpairedUri, "paired", "password", unpaired.Pin, new CancellationToken(true)));
 				using (var res = await PerceptionUtilityRest.Pair(unpairedUri, "paired", "password", unpaired.Pin))
 				{
 					Assert.Equal(HttpStatusCode.OK, res.StatusCode);
