@@ -58,7 +58,7 @@ namespace Microsoft.PerceptionSimulation
 				throw new ArgumentNullException("uri");
 			}
 
-			if (flags == 0)
+			if (flags == RecordingFlags.None)
 			{
 				throw new ArgumentException("Recording flags must have at least one flag set.");
 			}
