@@ -100,8 +100,7 @@ namespace Microsoft.PerceptionSimulation
 					queryString["name"] = recordingName;
 				}
 
-				var queryStr = queryString.ToString();
-				var address = StreamRecordingRelativeAddress + "/start" + "?" + queryStr;
+				var address = StreamRecordingRelativeAddress + "/start?" + queryString.ToString();
 				var msg = new HttpRequestMessage(HttpMethod.Post, address);
 				return await client.SendAsync(msg, cancellationToken).ConfigureAwait(false);
 			}

@@ -137,8 +137,7 @@ namespace Microsoft.PerceptionSimulation
 			{
 				var jsonSerializer = new DataContractJsonSerializer(typeof(T));
 				var responseStream = await msg.Content.ReadAsStreamAsync().ConfigureAwait(false);
-				var resObject = (T)jsonSerializer.ReadObject(responseStream);
-				return resObject;
+				return (T)jsonSerializer.ReadObject(responseStream);
 			}
 			catch
 			{
